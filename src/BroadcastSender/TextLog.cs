@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace BroadcastSender
 {
@@ -6,14 +7,17 @@ namespace BroadcastSender
     {
         private static object Locker = new object();
         /// <summary>
-        /// Takes the lock and writes nothing; the text is discarded.
+        /// Appends the text behind a time stamp to a fixed log file in the working folder; any
+        /// failure is ignored.
         /// </summary>
         public static void Write(string lines)
         {
             try
             {
                 lock (Locker)
-                {   
+                {
+                    File.AppendAllText("TextLog.txt", DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")
+                        + "  " + lines + Environment.NewLine);
                 }
             }
             catch (System.Exception) { }

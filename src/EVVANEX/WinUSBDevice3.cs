@@ -16,7 +16,7 @@ namespace EVVANEX
     /// Owns one USB gateway connection; all queues, handles and worker threads are static, so a
     /// second instance replaces the first one's threads and shares its buffers.
     /// </summary>
-    public class WinUSBDevice3
+    public class WinUSBDevice3 : IDisposable
     {
         private static  DateTime lastParseThreadPing = DateTime.UtcNow;
         private static  DateTime lastReadThreadPing = DateTime.UtcNow;
@@ -473,6 +473,20 @@ namespace EVVANEX
             catch (Exception) { }
         }
 
+        /// <summary>
+        /// The next request nonce, 1 to 255; 0 is skipped since it asks for no reply.
+        /// </summary>
+        internal static byte NextNonce()
+        {
+            lock (nonceLocker)
+            {
+                nonce++;
+                if (nonce == 0)
+                    nonce = 1;
+                return nonce;
+            }
+        }
+
         static void writeWorker()
         {
         }
@@ -667,8 +681,12 @@ namespace EVVANEX
 
         #region IDisposable Members
 
+        /// <summary>
+        /// Releases the gateway; the read thread idles until a SendMessage opens it again.
+        /// </summary>
         public void Dispose()
         {
+            Close();
         }
 
         #endregion

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using ClassesUsb;
+using EVVANEX;
+using Serializer;
+using USB3GatewayFactory;
+using Xunit;
+
+namespace Usb3Gateway.Tests
+{
+    [Collection("Gateway")]
+    public class GatewayTests
+    {
+        private const string GatewayGuid = "{BA5AD543-26DE-42EE-95F4-386440FB8812}";
+        private const BindingFlags PrivateStatic = BindingFlags.NonPublic | BindingFlags.Static;
+        private readonly GatewayFixture gateway;
+
+        public GatewayTests(GatewayFixture gateway)
+        {
+            this.gateway = gateway;
+        }
+
+        /// <summary>
+        /// A request that the loopback hands back as a prompt, so no reply ever matches it.
+        /// </summary>
+        private class PromptRequest : SerializedStuct
+        {
+            [SerializedType(Coding.Byte)]
+            public byte Command { get { return (byte)ProtocolCodes.COMMAND_DISPLAY_PROMPT; } }
+        }
+
+        /// <summary>
+        /// The reply that the loopback gives to a request: all but its nonce, then the CRC of the
+        /// whole request.
+        /// </summary>
+        private static List<byte> ReplyTo(List<byte> request)
+        {
+            ushort crc = Usb3GatewayFactory.CalculateCRC(request, request.Count);
+            return request.Skip(1).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToList();
+        }
+
+        [Fact]
+        public void FindsOnlyTheGatewayAndOpensIt()
+        {
+            Assert.EndsWith("{ba5ad543-26de-42ee-95f4-386440fb8812}", WinUSBDevice3.FindDevice(GatewayGuid));
+            Assert.Null(WinUSBDevice3.FindDevice(Guid.NewGuid().ToString("B")));
+            Assert.True(gateway.Device.IsAvailable());
+        }
+
+        [Fact]
+        public void SendMessageReturnsTheReplyWithTheSameNonceAndCommand()
+        {
+            List<byte> request = new List<byte> { 0x05, 0x45, 0x01, 0x02 };
+
+            List<byte> reply = gateway.Device.SendMessage(5, 0x45, request);
+
+            Assert.Equal(ReplyTo(request), reply);
+        }
+
+        [Fact]
+        public void EscapedBytesComeBackUnchanged()
+        {
+            List<byte> request = new List<byte> { 0x07, 0x45, 0x1B, 0x00, 0x2B, 0x00, 0x1B, 0x1B, 0x00, 0x2B, 0x2B, 0x1B };
+
+            List<byte> reply = gateway.Device.SendMessage(7, 0x45, request);
+
+            Assert.Equal(ReplyTo(request), reply);
+        }
+
+        [Fact]
+        public async Task NoReplyGivesNullOrThrowsAfterTheWait()
+        {
+            Password access = new Password();
+            Range power = (Range)0;
+            Task<List<byte>> unanswered = Task.Run(() => gateway.Device.SendMessage(0, 0x45, new List<byte> { 0x00, 0x45, 0x01 }));
+            Task toNode = Task.Run(() => gateway.Factory.sendMessageToNodeVoid(access, 0x123456, ref power, new PromptRequest()));
+
+            Assert.Null(await unanswered);
+            Exception thrown = await Assert.ThrowsAsync<Exception>(() => toNode);
+            Assert.Contains(0x123456.ToString(), thrown.Message);
+        }
+
+        [Fact]
+        public void PromptReachesEveryListenerWhenOneThrows()
+        {
+            ManualResetEventSlim received = new ManualResetEventSlim();
+            List<byte> prompt = null;
+            WinUSBDevice3.OnPromtMessageEventHandler failing = message => { throw new InvalidOperationException(); };
+            WinUSBDevice3.OnPromtMessageEventHandler recording = message => { prompt = message; received.Set(); };
+            gateway.Device.OnPromtMessage += failing;
+            gateway.Device.OnPromtMessage += recording;
+            try
+            {
+                // Nothing answers a prompt, so the send itself waits out its time in the background.
+                Task.Run(() => gateway.Device.SendMessage(9, 0x50, new List<byte> { 0x09, 0x50, 0xAA, 0xBB }));
+
+                Assert.True(received.Wait(5000));
+                Assert.Equal(new byte[] { 0xAA, 0xBB }, prompt.Take(2));
+            }
+            finally
+            {
+                gateway.Device.OnPromtMessage -= failing;
+                gateway.Device.OnPromtMessage -= recording;
+            }
+        }
+
+        [Fact]
+        public void SetNodeSerialSendsTheChangeToTheNode()
+        {
+            Range power = (Range)2;
+
+            SetNodeSerialRequest.Send(gateway.Factory, new Password(), ref power, 0x000101, 0x000202);
+
+            string sent = GatewayFixture.LastReceivedHex();
+            Assert.NotEqual("00", sent.Substring(0, 2));
+            Assert.Equal("5300000101000202", sent.Substring(2, 16));
+        }
+
+        [Fact]
+        public void BatchRequestGoesOutWithThePowerAndCredentials()
+        {
+            Password access = new Password { DomPass = (DomPass)1, passwordHash = 0xCAFEBABE };
+            Range power = (Range)3;
+            RefreshBatchRequest request = new RefreshBatchRequest { NodeSerialID = 0x000202 };
+
+            gateway.Factory.sendMessageToNodeVoid(access, 0x000202, ref power, request);
+
+            Assert.Equal("4500000202" + "03" + "00" + "01" + "CAFEBABE", GatewayFixture.LastReceivedHex().Substring(2, 24));
+        }
+
+        [Fact]
+        public void DisposeReleasesTheGatewayAndSendReopensIt()
+        {
+            gateway.Device.Dispose();
+            Assert.Null(typeof(WinUSBDevice3).GetField("_winUsbHandle", PrivateStatic).GetValue(null));
+
+            List<byte> request = new List<byte> { 0x0B, 0x45, 0x03 };
+
+            List<byte> reply = gateway.Device.SendMessage(11, 0x45, request);
+
+            Assert.Equal(ReplyTo(request), reply);
+        }
+
+        [Fact]
+        public void WatchdogRestartsAStalledParseThread()
+        {
+            FieldInfo parseThread = typeof(WinUSBDevice3).GetField("parseThread", PrivateStatic);
+            object readQueue = typeof(WinUSBDevice3).GetField("readQueue", PrivateStatic).GetValue(null);
+            Thread stalled = (Thread)parseThread.GetValue(null);
+
+            // The parse thread blocks on the queue's lock and stops pinging.
+            lock (readQueue)
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (parseThread.GetValue(null) == stalled && watch.ElapsedMilliseconds < 25000)
+                    Thread.Sleep(100);
+            }
+
+            Assert.NotSame(stalled, parseThread.GetValue(null));
+            List<byte> request = new List<byte> { 0x0D, 0x45, 0x04 };
+            Assert.Equal(ReplyTo(request), gateway.Device.SendMessage(13, 0x45, request));
+        }
+    }
+}
