@@ -9,11 +9,11 @@ namespace Usb3Gateway.Tests
 {
     /// <summary>
     /// WinUSBDevice3 keeps its state in static fields, so the whole run shares one device, over
-    /// the loopback stand-in, and one factory.
+    /// the loopback stand-in, and one factory; a test of a second instance puts it in Device.
     /// </summary>
     public class GatewayFixture : IDisposable
     {
-        public WinUSBDevice3 Device { get; private set; }
+        public WinUSBDevice3 Device { get; set; }
         public Usb3GatewayFactory Factory { get; private set; }
 
         public GatewayFixture()

@@ -44,6 +44,17 @@ namespace Usb3Gateway.Tests
             return request.Skip(1).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToList();
         }
 
+        /// <summary>
+        /// Puts raw bytes on the incoming stream, as the read thread does with what the gateway sends.
+        /// </summary>
+        private static void Receive(IEnumerable<byte> raw)
+        {
+            Queue<byte> readQueue = (Queue<byte>)typeof(WinUSBDevice3).GetField("readQueue", PrivateStatic).GetValue(null);
+            lock (readQueue)
+                foreach (byte b in raw)
+                    readQueue.Enqueue(b);
+        }
+
         [Fact]
         public void FindsOnlyTheGatewayAndOpensIt()
         {
@@ -70,6 +81,28 @@ namespace Usb3Gateway.Tests
             List<byte> reply = gateway.Device.SendMessage(7, 0x45, request);
 
             Assert.Equal(ReplyTo(request), reply);
+        }
+
+        [Fact]
+        public void UnknownEscapeDropsOnlyItsFrame()
+        {
+            Receive(new byte[] { 0x1B, 0x02, 0x11, 0x1B, 0x09 }.Concat(new byte[300]));
+            List<byte> request = new List<byte> { 0x0E, 0x45, 0x06 };
+
+            Assert.Equal(ReplyTo(request), gateway.Device.SendMessage(14, 0x45, request));
+        }
+
+        [Fact]
+        public void LateReplyIsNotTakenForTheNextRequestWithItsNonce()
+        {
+            Dictionary<ushort, WinUSBDevice3.Message> received = (Dictionary<ushort, WinUSBDevice3.Message>)typeof(WinUSBDevice3).GetField("ReceivedMessages", PrivateStatic).GetValue(null);
+            Receive(Usb3GatewayFactory.EncodeMessage(new List<byte> { 0x0F, 0x45, 0xEE }));
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!received.ContainsKey(0x0F45) && watch.ElapsedMilliseconds < 5000)
+                Thread.Sleep(10);
+            List<byte> request = new List<byte> { 0x0F, 0x45, 0x07 };
+
+            Assert.Equal(ReplyTo(request), gateway.Device.SendMessage(15, 0x45, request));
         }
 
         [Fact]
@@ -144,6 +177,20 @@ namespace Usb3Gateway.Tests
             List<byte> reply = gateway.Device.SendMessage(11, 0x45, request);
 
             Assert.Equal(ReplyTo(request), reply);
+        }
+
+        [Fact]
+        public void SecondInstanceStopsTheFirstOnesWorkers()
+        {
+            Thread oldRead = (Thread)typeof(WinUSBDevice3).GetField("readThread", PrivateStatic).GetValue(null);
+            Thread oldParse = (Thread)typeof(WinUSBDevice3).GetField("parseThread", PrivateStatic).GetValue(null);
+            Thread oldPrompts = (Thread)typeof(WinUSBDevice3).GetField("promtEventProcessorThread", PrivateStatic).GetValue(null);
+
+            gateway.Device = new WinUSBDevice3(null);
+
+            Assert.True(oldRead.Join(5000) && oldParse.Join(5000) && oldPrompts.Join(5000));
+            List<byte> request = new List<byte> { 0x10, 0x45, 0x08 };
+            Assert.Equal(ReplyTo(request), gateway.Device.SendMessage(16, 0x45, request));
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace EVVANEX
 {
     /// <summary>
     /// Owns one USB gateway connection; all queues, handles and worker threads are static, so a
-    /// second instance replaces the first one's threads and shares its buffers.
+    /// second instance replaces the first one's threads, which then stop, and shares its buffers.
     /// </summary>
     public class WinUSBDevice3 : IDisposable
     {
@@ -29,7 +29,8 @@ namespace EVVANEX
 
         /// <summary>
         /// Replies waiting for a sender, keyed by nonce in the high byte and first payload byte in
-        /// the low byte; a later reply with the same key is dropped until the first is taken.
+        /// the low byte; a later reply with the same key is dropped until the first is taken, and a
+        /// new request with the key drops the one waiting.
         /// </summary>
         private static Dictionary<ushort, Message> ReceivedMessages = new Dictionary<ushort, Message>();
         /// <summary>
@@ -37,6 +38,11 @@ namespace EVVANEX
         /// entries.
         /// </summary>
         private static Queue<Message> ReceivedPromtMessages = new Queue<Message>();
+        /// <summary>
+        /// Prompts received so far, under the ReceivedPromtMessages lock; the queue itself is
+        /// drained every millisecond.
+        /// </summary>
+        private static int ReceivedPromtCount = 0;
 
         private static object readBufferLocker = new object();
         /// <summary>
@@ -116,7 +122,7 @@ namespace EVVANEX
         /// </summary>
         private void promtEventProcessor()
         {
-            while (true)
+            while (promtEventProcessorThread == Thread.CurrentThread)
             {
                 Message msg = null;
                 lock (ReceivedPromtMessages)
@@ -237,7 +243,7 @@ namespace EVVANEX
             {
                 try
                 {
-                    if (readThread == null)
+                    if (readThread != Thread.CurrentThread)
                         break;
                     // Leaves the loop once the watchdog has asked this thread to abort.
                     if (readThread.ThreadState != System.Threading.ThreadState.AbortRequested)
@@ -307,7 +313,7 @@ namespace EVVANEX
             {
                 try
                 {
-                    if (parseThread == null)
+                    if (parseThread != Thread.CurrentThread)
                         break;
                     if (parseThread.ThreadState == System.Threading.ThreadState.AbortRequested)
                         break;
@@ -383,6 +389,7 @@ namespace EVVANEX
                                                 // so the listener slice skips the nonce and command
                                                 // bytes.
                                                 ReceivedPromtMessages.Enqueue(new Message((byte)0, message));
+                                                ReceivedPromtCount++;
                                                 while (ReceivedPromtMessages.Count > 4096) ReceivedPromtMessages.Dequeue();
                                             }
                                         }
@@ -438,7 +445,8 @@ namespace EVVANEX
                         }
                         else
                         {
-                            // An unknown escape lands in the catch, which drops the current frame.
+                            // An unknown escape lands in the catch, which drops the current frame
+                            // and ends the escape.
                             throw new Exception("Unknown ESC command: " + data);
                         }
                         escState = 0;
@@ -447,6 +455,7 @@ namespace EVVANEX
                 catch (Exception)
                 {
                     message = null;
+                    escState = 0;
                     Thread.Sleep(100);
                 }
             }
@@ -509,6 +518,9 @@ namespace EVVANEX
                 // Throws after reopening, so the caller must retry; the reply is not awaited.
                 throw new Exception("Unable to write");
             }
+            // A reply that came after an earlier sender with this key gave up is not this request's.
+            lock (ReceivedMessages)
+                ReceivedMessages.Remove(mOut.Key);
             uint bytesWritten = 0;
             byte[] outData = Usb3GatewayFactory.EncodeMessage(request).ToArray();
             try
@@ -534,7 +546,7 @@ namespace EVVANEX
             // The prompt count is tracked so the wait can be extended while the gateway is still
             // reporting progress.
             lock (ReceivedPromtMessages)
-                lastVal = ReceivedPromtMessages.Count;
+                lastVal = ReceivedPromtCount;
             do
             {
                 lock (ReceivedMessages)
@@ -549,7 +561,7 @@ namespace EVVANEX
                 Thread.Sleep(1);
                 lock (ReceivedPromtMessages)
                 {
-                    int val = ReceivedPromtMessages.Count;
+                    int val = ReceivedPromtCount;
                     if (val > lastVal)
                     {
                         // Each new prompt restarts the 20-second window, so a long exchange that
