@@ -98,8 +98,13 @@ namespace Usb3Gateway.Tests
             Dictionary<ushort, WinUSBDevice3.Message> received = (Dictionary<ushort, WinUSBDevice3.Message>)typeof(WinUSBDevice3).GetField("ReceivedMessages", PrivateStatic).GetValue(null);
             Receive(Usb3GatewayFactory.EncodeMessage(new List<byte> { 0x0F, 0x45, 0xEE }));
             Stopwatch watch = Stopwatch.StartNew();
-            while (!received.ContainsKey(0x0F45) && watch.ElapsedMilliseconds < 5000)
+            bool parsed = false;
+            while (!parsed && watch.ElapsedMilliseconds < 5000)
+            {
                 Thread.Sleep(10);
+                lock (received)
+                    parsed = received.ContainsKey(0x0F45);
+            }
             List<byte> request = new List<byte> { 0x0F, 0x45, 0x07 };
 
             Assert.Equal(ReplyTo(request), gateway.Device.SendMessage(15, 0x45, request));
