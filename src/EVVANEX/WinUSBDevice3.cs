@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 using System.Threading;
-using EVVANEX;
 using USB3GatewayFactory;
 
 namespace EVVANEX
@@ -83,7 +82,7 @@ namespace EVVANEX
             /// Example: nonce 0x05 with first data byte 0x45 gives key 0x0545, the same for the
             /// request and its reply.
             /// </summary>
-            public ushort Key { get { return (ushort)((ushort)Nonce * 256 + (ushort)Data[0]); } }
+            public ushort Key { get { return (ushort)(Nonce * 256 + Data[0]); } }
         }
 
         public delegate void OnPromtMessageEventHandler(List<byte> message);
@@ -375,7 +374,7 @@ namespace EVVANEX
                                     ushort crc = Usb3GatewayFactory.CalculateCRC(message, len - 2);
                                     // Example: trailing bytes 0x12 0x34 must equal a computed
                                     // checksum of 0x1234.
-                                    if ((ushort)(0x0000 | ((ushort)message[len - 2] << 8) | (((ushort)message[len - 1]) & 0xFF)) == crc)
+                                    if (((message[len - 2] << 8) | message[len - 1]) == crc)
                                     {
                                         DumpMessages("<", message, (uint)message.Count); // log someone else's data as well
 
@@ -388,7 +387,7 @@ namespace EVVANEX
                                                 // Passed with nonce 0 and the whole frame as data,
                                                 // so the listener slice skips the nonce and command
                                                 // bytes.
-                                                ReceivedPromtMessages.Enqueue(new Message((byte)0, message));
+                                                ReceivedPromtMessages.Enqueue(new Message(0, message));
                                                 ReceivedPromtCount++;
                                                 while (ReceivedPromtMessages.Count > 4096) ReceivedPromtMessages.Dequeue();
                                             }
@@ -417,30 +416,30 @@ namespace EVVANEX
                         {
                             if (message != null)
                             {
-                                message.Add((byte)0x1B);
+                                message.Add(0x1B);
                             }
                         }
                         else if (data == (byte)Usb3GatewayFactory.ESCCommand.Esc1B_1B)
                         {
                             if (message != null)
                             {
-                                message.Add((byte)0x1B);
-                                message.Add((byte)0x1B);
+                                message.Add(0x1B);
+                                message.Add(0x1B);
                             }
                         }
                         else if (data == (byte)Usb3GatewayFactory.ESCCommand.Esc2B)
                         {
                             if (message != null)
                             {
-                                message.Add((byte)0x2B);
+                                message.Add(0x2B);
                             }
                         }
                         else if (data == (byte)Usb3GatewayFactory.ESCCommand.Esc2B_2B)
                         {
                             if (message != null)
                             {
-                                message.Add((byte)0x2B);
-                                message.Add((byte)0x2B);
+                                message.Add(0x2B);
+                                message.Add(0x2B);
                             }
                         }
                         else
