@@ -45,11 +45,19 @@ namespace Usb3Gateway.Tests
         }
 
         /// <summary>
+        /// The value of one of WinUSBDevice3's private static fields.
+        /// </summary>
+        private static T StaticField<T>(string name)
+        {
+            return (T)typeof(WinUSBDevice3).GetField(name, PrivateStatic).GetValue(null);
+        }
+
+        /// <summary>
         /// Puts raw bytes on the incoming stream, as the read thread does with what the gateway sends.
         /// </summary>
         private static void Receive(IEnumerable<byte> raw)
         {
-            Queue<byte> readQueue = (Queue<byte>)typeof(WinUSBDevice3).GetField("readQueue", PrivateStatic).GetValue(null);
+            Queue<byte> readQueue = StaticField<Queue<byte>>("readQueue");
             lock (readQueue)
                 foreach (byte b in raw)
                     readQueue.Enqueue(b);
@@ -95,7 +103,7 @@ namespace Usb3Gateway.Tests
         [Fact]
         public void LateReplyIsNotTakenForTheNextRequestWithItsNonce()
         {
-            Dictionary<ushort, WinUSBDevice3.Message> received = (Dictionary<ushort, WinUSBDevice3.Message>)typeof(WinUSBDevice3).GetField("ReceivedMessages", PrivateStatic).GetValue(null);
+            Dictionary<ushort, WinUSBDevice3.Message> received = StaticField<Dictionary<ushort, WinUSBDevice3.Message>>("ReceivedMessages");
             Receive(Usb3GatewayFactory.EncodeMessage(new List<byte> { 0x0F, 0x45, 0xEE }));
             Stopwatch watch = Stopwatch.StartNew();
             bool parsed = false;
@@ -175,7 +183,7 @@ namespace Usb3Gateway.Tests
         public void DisposeReleasesTheGatewayAndSendReopensIt()
         {
             gateway.Device.Dispose();
-            Assert.Null(typeof(WinUSBDevice3).GetField("_winUsbHandle", PrivateStatic).GetValue(null));
+            Assert.Null(StaticField<object>("_winUsbHandle"));
 
             List<byte> request = new List<byte> { 0x0B, 0x45, 0x03 };
 
@@ -187,9 +195,9 @@ namespace Usb3Gateway.Tests
         [Fact]
         public void SecondInstanceStopsTheFirstOnesWorkers()
         {
-            Thread oldRead = (Thread)typeof(WinUSBDevice3).GetField("readThread", PrivateStatic).GetValue(null);
-            Thread oldParse = (Thread)typeof(WinUSBDevice3).GetField("parseThread", PrivateStatic).GetValue(null);
-            Thread oldPrompts = (Thread)typeof(WinUSBDevice3).GetField("promtEventProcessorThread", PrivateStatic).GetValue(null);
+            Thread oldRead = StaticField<Thread>("readThread");
+            Thread oldParse = StaticField<Thread>("parseThread");
+            Thread oldPrompts = StaticField<Thread>("promtEventProcessorThread");
 
             gateway.Device = new WinUSBDevice3(null);
 
@@ -202,7 +210,7 @@ namespace Usb3Gateway.Tests
         public void WatchdogRestartsAStalledParseThread()
         {
             FieldInfo parseThread = typeof(WinUSBDevice3).GetField("parseThread", PrivateStatic);
-            object readQueue = typeof(WinUSBDevice3).GetField("readQueue", PrivateStatic).GetValue(null);
+            object readQueue = StaticField<object>("readQueue");
             Thread stalled = (Thread)parseThread.GetValue(null);
 
             // The parse thread blocks on the queue's lock and stops pinging.
